@@ -35,7 +35,7 @@ public static class Diagnostics
 
         var roll = new LabelTemplate { Name = "Rulo" };
         LabelPreset.All[0].ApplyTo(roll);
-        var rollReport = LabelReportFactory.Build(roll, PrintMode.Continuous, single.GetRange(2, 3));
+        var rollReport = LabelReportFactory.Build(roll, PrintMode.SingleLabel, single.GetRange(2, 3));
         rollReport.CreateDocument();
         var rollPages = rollReport.Pages.Count;
         var rollFile = Path.Combine(directory, "single.png");

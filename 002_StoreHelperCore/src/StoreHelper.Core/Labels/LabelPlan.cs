@@ -72,7 +72,7 @@ public static class SheetLayout
     {
         if (t.LabelWidthMm < 10 || t.LabelHeightMm < 5)
             return "Etiket ölçüsü çok küçük (en az 10 × 5 mm).";
-        if (mode == PrintMode.Bobbin) return null;
+        if (mode == PrintMode.SingleLabel) return null;
 
         if (t.Columns < 1) return "Sütun sayısı en az 1 olmalı.";
         if (t.SheetWidthMm < t.LabelWidthMm || t.SheetHeightMm < t.LabelHeightMm)

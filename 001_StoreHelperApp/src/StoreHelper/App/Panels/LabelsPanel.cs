@@ -122,11 +122,11 @@ namespace StoreHelper.App.Panels
 
             _mode.Properties.Items.AddRange(new[]
             {
-                new DevExpress.XtraEditors.Controls.RadioGroupItem((int)PrintMode.Rolloid, "Etiket yazıcısı / rulo (her etiket ayrı sayfa)"),
+                new DevExpress.XtraEditors.Controls.RadioGroupItem((int)PrintMode.SingleLabel, "Etiket yazıcısı / rulo (her etiket ayrı sayfa)"),
                 new DevExpress.XtraEditors.Controls.RadioGroupItem((int)PrintMode.Sheet,  "A4 / tabaka yazıcısı (ızgara)"),
             });
             _mode.Properties.Columns = 1;
-            _mode.EditValue = (int)PrintMode.Rolloid;
+            _mode.EditValue = (int)PrintMode.SingleLabel;
             _mode.SelectedIndexChanged += (s, e) => { UpdateModeVisibility(); SaveChoice(); UpdateSummary(); };
             UiHelpers.Row(form, "Yazdırma türü", _mode, 52);
 
@@ -262,7 +262,7 @@ namespace StoreHelper.App.Panels
 
         // ---------------------------------------------------------------------
         // seçimler
-        private PrintMode Mode => Convert.ToInt32(_mode.EditValue) == (int)PrintMode.Sheet ? PrintMode.Sheet : PrintMode.Rolloid;
+        private PrintMode Mode => Convert.ToInt32(_mode.EditValue) == (int)PrintMode.Sheet ? PrintMode.Sheet : PrintMode.SingleLabel;
         private LabelTemplate SelectedTemplate => _template.SelectedIndex >= 0 && _template.SelectedIndex < _templates.Count ? _templates[_template.SelectedIndex] : null;
 
         private void UpdateModeVisibility()
@@ -282,7 +282,7 @@ namespace StoreHelper.App.Panels
 
         private void RestoreChoice()
         {
-            _mode.EditValue = _session.Store.GetSetting("labels.mode", "0") == "1" ? (int)PrintMode.Sheet : (int)PrintMode.Rolloid;
+            _mode.EditValue = _session.Store.GetSetting("labels.mode", "0") == "1" ? (int)PrintMode.Sheet : (int)PrintMode.SingleLabel;
             var saved = _session.Store.GetSetting("labels.printer", "");
             var idx = saved.Length == 0 ? -1 : _printer.Properties.Items.IndexOf(saved);
             _printer.SelectedIndex = idx >= 0 ? idx : 0;
