@@ -210,7 +210,7 @@ public sealed class ScalesPanel : XtraUserControl
             .Where(k => ScaleColumns.All.Any(c => c.Key == k)))
         {
             var col = ScaleColumns.All.First(c => c.Key == key);
-            _columns.Items.Add(key, col.Title + " — " + col.Label, chosen.Contains(key) ? CheckState.Checked : CheckState.Unchecked, true);
+            _columns.Items.Add(key, col.Title + " — " + col.Help, chosen.Contains(key) ? CheckState.Checked : CheckState.Unchecked, true);
         }
 
         _loading = false;

@@ -64,7 +64,7 @@ namespace StoreHelper.App.Panels
             Controls.Add(split);
 
             // ---------- üst: ürün seçimi ----------
-            _productsView = UiHelpers.SimpleGrid(_productsGrid, filter: true, multiSelect: true);
+            _productsView = UiHelpers.SimpleGrid(_productsGrid, findPanel: true, multiSelect: true);
             UiHelpers.Cols(_productsView,
                 ("Code", "Kod", 110), ("Name", "Ürün adı", 260), ("Price", "Fiyat (KDV dahil)", 130),
                 ("Unit", "Birim", 80), ("Category", "Kategori", 130), ("Barcodes", "Barkodlar", 170));
@@ -85,7 +85,7 @@ namespace StoreHelper.App.Panels
             split.Panel1.Controls.Add(_productsTitle);
 
             // ---------- alt: basım listesi + ayarlar ----------
-            _listView = UiHelpers.SimpleGrid(_listGrid, filter: false, multiSelect: false);
+            _listView = UiHelpers.SimpleGrid(_listGrid, findPanel: false, multiSelect: false);
             _listGrid.Dock = DockStyle.Fill;
             UiHelpers.Cols(_listView,
                 ("Code", "Kod", 90), ("Name", "Ürün", 200), ("Price", "Fiyat", 80), ("Copies", "Adet", 70));
