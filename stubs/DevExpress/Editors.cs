@@ -3,6 +3,7 @@
 using System;
 using System.Collections.ObjectModel;
 using System.Drawing;
+using System.Linq;
 using System.Windows.Forms;
 using DevExpress.Utils;
 using DevExpress.XtraEditors.Controls;
@@ -142,6 +143,35 @@ namespace DevExpress.XtraEditors
     public class XtraForm : Form
     {
         public XtraForm() => Font = new Font("Segoe UI", 9f);
+
+        /// <summary>Mono's DrawToBitmap paints the form alone: there, the child controls are painted too.</summary>
+        protected override void OnPaint(PaintEventArgs e)
+        {
+            base.OnPaint(e);
+            if (new System.Diagnostics.StackTrace().GetFrames().Any(f => f.GetMethod()?.Name == nameof(DrawToBitmap)))
+                PaintChildren(this, e.Graphics, Point.Empty);
+        }
+
+        private static readonly System.Reflection.MethodInfo?[] PaintSteps = new[] { "OnPaintBackground", "OnPaintBackgroundInternal", "OnPaintInternal", "OnPaint" }
+            .Select(n => typeof(Control).GetMethod(n, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)).ToArray();
+
+        private static void PaintChildren(Control parent, Graphics g, Point origin)
+        {
+            for (int i = parent.Controls.Count - 1; i >= 0; i--)
+            {
+                var child = parent.Controls[i];
+                if (!child.Visible || child.Width <= 0 || child.Height <= 0) continue;
+                var at = new Point(origin.X + child.Left, origin.Y + child.Top);
+                var state = g.Save();
+                g.TranslateTransform(at.X, at.Y);
+                g.IntersectClip(new Rectangle(0, 0, child.Width, child.Height));
+                var args = new PaintEventArgs(g, new Rectangle(0, 0, child.Width, child.Height));
+                foreach (var step in PaintSteps)
+                    try { step?.Invoke(child, new object[] { args }); } catch (System.Reflection.TargetInvocationException) { }
+                g.Restore(state);
+                PaintChildren(child, g, at);
+            }
+        }
     }
 
     public enum LabelAutoSizeMode { Default, None, Horizontal, Vertical }
