@@ -1,0 +1,46 @@
+using System;
+using System.Linq;
+using StoreHelper.App.Reports;
+using StoreHelper.Core;
+using StoreHelper.Core.Labels;
+using Xunit;
+
+namespace StoreHelper.Tests;
+
+public class LabelReportTests
+{
+    static PrintLine Line(int copies) => new() { Product = new Product { Code = "A", Name = "Domates", GrossPrice = 49.9m, Barcodes = { "8690000000011" } }, Copies = copies };
+
+    [Fact]
+    public void Roll_mode_prints_a_page_a_label()
+    {
+        var t = new LabelTemplate();
+        LabelPreset.All[0].ApplyTo(t);
+        using var report = LabelReportFactory.Build(t, PrintMode.SingleLabel, LabelPlan.Expand(new[] { Line(3) }, 0, DateTime.Now));
+        report.CreateDocument();
+        Assert.Equal(3, report.Pages.Count);
+    }
+
+    [Fact]
+    public void Sheet_mode_prints_the_sheets_the_layout_predicts_with_skipped_cells()
+    {
+        var t = new LabelTemplate();
+        LabelPreset.All[4].ApplyTo(t);
+        var items = LabelPlan.Expand(new[] { Line(40) }, 5, DateTime.Now);
+        using var report = LabelReportFactory.Build(t, PrintMode.Sheet, items);
+        report.CreateDocument();
+        Assert.Equal(SheetLayout.Sheets(t, items.Count), report.Pages.Count);
+        Assert.Equal(3, report.Pages.Count);
+    }
+
+    [Fact]
+    public void Saved_layout_keeps_the_label_size()
+    {
+        var t = new LabelTemplate();
+        LabelPreset.All[1].ApplyTo(t);
+        var repx = LabelReportFactory.ToRepx(LabelReportFactory.CreateDefault(t));
+        using var report = LabelReportFactory.LoadOrCreate(new LabelTemplate { Repx = repx, LabelWidthMm = 10, LabelHeightMm = 10 });
+        Assert.Equal((50m, 30m), LabelReportFactory.LabelSizeMm(report));
+        Assert.Equal(repx, LabelReportFactory.ToRepx(report));
+    }
+}
