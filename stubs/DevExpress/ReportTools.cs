@@ -52,7 +52,7 @@ namespace DevExpress.XtraReports.UserDesigner
     public class DesignRibbonForm : XtraForm
     {
         private readonly XtraReport _report;
-        private readonly ListBox _items = new() { Dock = DockStyle.Fill, IntegralHeight = false };
+        private readonly ListBox _items = new() { Dock = DockStyle.Fill, IntegralHeight = false, FormattingEnabled = true };
         private readonly PropertyGrid _properties = new() { Dock = DockStyle.Fill, ToolbarVisible = false };
         private readonly PictureBox _preview = new() { Dock = DockStyle.Fill, SizeMode = PictureBoxSizeMode.Zoom, BackColor = Color.Gray };
 
@@ -67,12 +67,14 @@ namespace DevExpress.XtraReports.UserDesigner
             save.Click += (s, e) => DesignMdiController.Execute(ReportCommand.SaveFile);
             var close = new ToolStripButton("Kapat");
             close.Click += (s, e) => Close();
-            var bar = new ToolStrip(save, close) { Dock = DockStyle.Top };
+            var bar = new ToolStrip { Dock = DockStyle.Top };
+            bar.Items.AddRange(new ToolStripItem[] { save, close });
 
-            var left = new SplitContainer { Dock = DockStyle.Fill, Orientation = Orientation.Horizontal, SplitterDistance = 200 };
+            var left = new SplitContainer { Dock = DockStyle.Fill, Orientation = Orientation.Horizontal };
             left.Panel1.Controls.Add(_items);
             left.Panel2.Controls.Add(_properties);
-            var split = new SplitContainer { Dock = DockStyle.Fill, SplitterDistance = 380 };
+            var split = new SplitContainer { Dock = DockStyle.Fill };
+            Load += (s, e) => (split.SplitterDistance, left.SplitterDistance) = (380, 200);
             split.Panel1.Controls.Add(left);
             split.Panel2.Controls.Add(_preview);
             DesignMdiController.ActiveDesignPanel.Controls.Add(split);
@@ -142,10 +144,16 @@ namespace DevExpress.XtraReports.UI
                 pages.Controls.Add(new PictureBox { Image = image, Size = image.Size, Margin = new Padding(12) });
             }
             var print = new ToolStripButton("Yazdır…");
-            print.Click += (s, e) => { if (PrintDialog() == DialogResult.OK) PreviewRibbonForm.Close(); };
+            print.Click += (s, e) =>
+            {
+                try { if (PrintDialog() == DialogResult.OK) PreviewRibbonForm.Close(); }
+                catch (Exception ex) { MessageBox.Show(PreviewRibbonForm, ex.Message, PreviewRibbonForm.Text, MessageBoxButtons.OK, MessageBoxIcon.Error); }
+            };
             var count = new ToolStripLabel($"{_report.PageCount} sayfa");
             PreviewRibbonForm.Controls.Add(pages);
-            PreviewRibbonForm.Controls.Add(new ToolStrip(print, count) { Dock = DockStyle.Top });
+            var bar = new ToolStrip { Dock = DockStyle.Top };
+            bar.Items.AddRange(new ToolStripItem[] { print, count });
+            PreviewRibbonForm.Controls.Add(bar);
             PreviewRibbonForm.ShowDialog();
         }
 
@@ -183,9 +191,10 @@ namespace DevExpress.XtraReports.UI
             document.BeginPrint += (s, e) => page = 0;
             document.PrintPage += (s, e) =>
             {
-                e.Graphics.PageUnit = GraphicsUnit.Display;
-                e.Graphics.ScaleTransform(100f / _report.UnitsPerInch, 100f / _report.UnitsPerInch);
-                _report.DrawPage(e.Graphics, page++);
+                // drawn at 300 DPI and placed at its size in inches: text in a print Graphics is unreliable under Mono
+                using var image = _report.RenderPage(page++, 300);
+                e.Graphics.PageUnit = GraphicsUnit.Inch;
+                e.Graphics.DrawImage(image, new RectangleF(0, 0, _report.PageWidth / _report.UnitsPerInch, _report.PageHeight / _report.UnitsPerInch));
                 e.HasMorePages = page < _report.PageCount;
             };
             return document;
