@@ -136,7 +136,6 @@ namespace DevExpress.XtraReports.UI
 
         public void ShowRibbonPreviewDialog(UserLookAndFeel lookAndFeel)
         {
-            _report.CreateDocument();
             var pages = new FlowLayoutPanel { Dock = DockStyle.Fill, AutoScroll = true, BackColor = Color.Gray, FlowDirection = FlowDirection.TopDown, WrapContents = false };
             for (int i = 0; i < _report.PageCount; i++)
             {
@@ -182,7 +181,6 @@ namespace DevExpress.XtraReports.UI
         /// <summary>A page of the printer for each page of the report, at the report's size.</summary>
         private PrintDocument Document()
         {
-            _report.CreateDocument();
             var document = new PrintDocument { DocumentName = "Etiketler", OriginAtMargins = false };
             var hundredths = 100f / _report.UnitsPerInch;
             document.DefaultPageSettings.PaperSize = new PaperSize("Etiket", (int)Math.Round(_report.PageWidth * hundredths), (int)Math.Round(_report.PageHeight * hundredths));
