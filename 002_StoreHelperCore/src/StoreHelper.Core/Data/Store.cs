@@ -53,7 +53,9 @@ public sealed class Store : IDisposable
     /// <summary>Ürün kodu veya barkodlarından biri <paramref name="text"/> olan ürün; yoksa null.</summary>
     public Product? FindByCode(string text)
     {
-        var products = GetProducts();
+        // Kod veya JSON'unda bu metni taşıyan satırlar aday; kesin eşleşme aşağıda.
+        var products = Query("SELECT json FROM products WHERE code = @a OR json LIKE @b",
+            r => JsonConvert.DeserializeObject<Product>(r.GetString(0))!, text, "%" + JsonConvert.ToString(text) + "%");
         return products.FirstOrDefault(p => p.Code == text) ?? products.FirstOrDefault(p => p.Barcodes.Contains(text));
     }
 
