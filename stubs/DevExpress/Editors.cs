@@ -11,8 +11,8 @@ using DevExpress.XtraEditors.Repository;
 
 namespace DevExpress.Utils
 {
-    public enum FormatType { None, Numeric, DateTime, Custom }
-    public enum WordWrap { Default, Wrap, NoWrap }
+    public enum FormatType { Numeric }
+    public enum WordWrap { Wrap }
 
     public sealed class TextOptions
     {
@@ -25,7 +25,7 @@ namespace DevExpress.Utils
         private readonly Control _owner;
         internal AppearanceObject(Control owner) => _owner = owner;
         public Font Font { get => _owner.Font; set => _owner.Font = value; }
-        public Color ForeColor { get => _owner.ForeColor; set => _owner.ForeColor = value; }
+        public Color ForeColor { set => _owner.ForeColor = value; }
         public TextOptions TextOptions { get; } = new();
     }
 
@@ -46,7 +46,7 @@ namespace DevExpress.LookAndFeel
 
 namespace DevExpress.XtraEditors.Controls
 {
-    public enum TextEditStyles { Standard, DisableTextEditor, HideTextEditor }
+    public enum TextEditStyles { HideTextEditor }
 
     public sealed class RadioGroupItem
     {
@@ -64,7 +64,9 @@ namespace DevExpress.XtraEditors.Repository
     {
         internal Action? Changed;
         private string _prompt = "";
+        private bool _password;
         public string NullValuePrompt { get => _prompt; set { _prompt = value; Changed?.Invoke(); } }
+        public bool UseSystemPasswordChar { get => _password; set { _password = value; Changed?.Invoke(); } }
     }
 
     public sealed class RepositoryItemButtonEdit : RepositoryItemTextEdit
@@ -77,7 +79,7 @@ namespace DevExpress.XtraEditors.Repository
     {
         internal Action? Changed;
         private string _mask = "";
-        public string EditMask { get => _mask; set { _mask = value; Changed?.Invoke(); } }
+        public string EditMask { set { _mask = value; Changed?.Invoke(); } }
         public bool UseMaskAsDisplayFormat { get; set; }
         /// <summary>"n2" → 2 decimals.</summary>
         internal int Decimals => _mask.Length > 1 && int.TryParse(_mask.Substring(1), out var d) ? d : 0;
@@ -102,20 +104,17 @@ namespace DevExpress.XtraEditors.Repository
         private readonly ComboBox _owner;
         internal RepositoryItemComboBox(ComboBox owner) => _owner = owner;
         public ComboBox.ObjectCollection Items => _owner.Items;
-        public TextEditStyles TextEditStyle
-        {
-            get => _owner.DropDownStyle == ComboBoxStyle.DropDownList ? TextEditStyles.HideTextEditor : TextEditStyles.Standard;
-            set => _owner.DropDownStyle = value == TextEditStyles.Standard ? ComboBoxStyle.DropDown : ComboBoxStyle.DropDownList;
-        }
+        /// <summary>HideTextEditor: a list to pick from, with no typing.</summary>
+        public TextEditStyles TextEditStyle { set => _owner.DropDownStyle = ComboBoxStyle.DropDownList; }
     }
 
     public sealed class RepositoryItemMemoEdit : RepositoryItem
     {
         private readonly TextBox _owner;
         internal RepositoryItemMemoEdit(TextBox owner) => _owner = owner;
-        public bool ReadOnly { get => _owner.ReadOnly; set => _owner.ReadOnly = value; }
-        public ScrollBars ScrollBars { get => _owner.ScrollBars; set => _owner.ScrollBars = value; }
-        public bool WordWrap { get => _owner.WordWrap; set => _owner.WordWrap = value; }
+        public bool ReadOnly { set => _owner.ReadOnly = value; }
+        public ScrollBars ScrollBars { set => _owner.ScrollBars = value; }
+        public bool WordWrap { set => _owner.WordWrap = value; }
     }
 
     public sealed class RadioGroupItemCollection : Collection<RadioGroupItem>
@@ -123,7 +122,6 @@ namespace DevExpress.XtraEditors.Repository
         internal Action? Changed;
         public void AddRange(RadioGroupItem[] items) { foreach (var i in items) Add(i); }
         protected override void InsertItem(int index, RadioGroupItem item) { base.InsertItem(index, item); Changed?.Invoke(); }
-        protected override void ClearItems() { base.ClearItems(); Changed?.Invoke(); }
     }
 
     public sealed class RepositoryItemRadioGroup : RepositoryItem
@@ -174,27 +172,23 @@ namespace DevExpress.XtraEditors
         }
     }
 
-    public enum LabelAutoSizeMode { Default, None, Horizontal, Vertical }
+    public enum LabelAutoSizeMode { Vertical }
 
     public class LabelControl : Label
     {
-        private LabelAutoSizeMode _mode;
+        private bool _vertical;
         public LabelControl() { AutoSize = true; Appearance = new AppearanceObject(this); }
         public AppearanceObject Appearance { get; }
 
         /// <summary>Vertical: the width follows the container, the height the wrapped text.</summary>
-        public new LabelAutoSizeMode AutoSizeMode
-        {
-            get => _mode;
-            set { _mode = value; AutoSize = value != LabelAutoSizeMode.None && value != LabelAutoSizeMode.Vertical; FitHeight(); }
-        }
+        public LabelAutoSizeMode AutoSizeMode { set { _vertical = true; AutoSize = false; FitHeight(); } }
 
         protected override void OnTextChanged(EventArgs e) { base.OnTextChanged(e); FitHeight(); }
         protected override void OnSizeChanged(EventArgs e) { base.OnSizeChanged(e); FitHeight(); }
 
         private void FitHeight()
         {
-            if (_mode != LabelAutoSizeMode.Vertical || Width <= Padding.Horizontal) return;
+            if (!_vertical || Width <= Padding.Horizontal) return;
             var text = TextRenderer.MeasureText(Text + " ", Font, new Size(Width - Padding.Horizontal, int.MaxValue), TextFormatFlags.WordBreak);
             var height = text.Height + Padding.Vertical;
             if (Height != height) Height = height;
@@ -217,7 +211,7 @@ namespace DevExpress.XtraEditors
         protected TextEdit(RepositoryItemTextEdit properties)
         {
             Properties = properties;
-            properties.Changed = ShowPrompt;
+            properties.Changed = () => { UseSystemPasswordChar = properties.UseSystemPasswordChar; ShowPrompt(); };
             _prompt.Click += (s, e) => Focus();
             Controls.Add(_prompt);
         }
@@ -252,7 +246,7 @@ namespace DevExpress.XtraEditors
     {
         public ComboBoxEdit() => Properties = new RepositoryItemComboBox(this);
         public RepositoryItemComboBox Properties { get; }
-        public object? EditValue { get => SelectedItem; set => SelectedItem = value; }
+        public object? EditValue => SelectedItem;
     }
 
     public class MemoEdit : TextBox
@@ -321,7 +315,7 @@ namespace DevExpress.XtraEditors
         {
             var selected = SelectedIndex;
             Controls.Clear();
-            ColumnCount = Math.Max(1, Properties.Columns > 0 ? Properties.Columns : Properties.Items.Count);
+            ColumnCount = Math.Max(1, Properties.Columns);
             foreach (var item in Properties.Items)
             {
                 var radio = new RadioButton { Text = item.Description, AutoSize = true };
@@ -332,7 +326,7 @@ namespace DevExpress.XtraEditors
         }
     }
 
-    public enum SplitFixedPanel { None, Panel1, Panel2 }
+    public enum SplitFixedPanel { None, Panel1 }
 
     /// <summary>Two panels side by side (Horizontal) or one over the other.</summary>
     public class SplitContainerControl : SplitContainer
@@ -341,13 +335,9 @@ namespace DevExpress.XtraEditors
 
         public bool Horizontal { get => Orientation == Orientation.Vertical; set => Orientation = value ? Orientation.Vertical : Orientation.Horizontal; }
 
-        public int SplitterPosition { get => SplitterDistance; set { _position = value; ApplyPosition(); } }
+        public int SplitterPosition { set { _position = value; ApplyPosition(); } }
 
-        public new SplitFixedPanel FixedPanel
-        {
-            get => (SplitFixedPanel)(int)base.FixedPanel;
-            set => base.FixedPanel = (FixedPanel)(int)value;
-        }
+        public new SplitFixedPanel FixedPanel { set => base.FixedPanel = (FixedPanel)(int)value; }
 
         protected override void OnSizeChanged(EventArgs e) { base.OnSizeChanged(e); ApplyPosition(); }
 
@@ -362,12 +352,11 @@ namespace DevExpress.XtraEditors
 
     public sealed class CheckedListBoxItem
     {
-        public CheckedListBoxItem(object? value, string description, CheckState checkState, bool enabled)
-        { Value = value; Description = description; CheckState = checkState; Enabled = enabled; }
+        public CheckedListBoxItem(object? value, string description, CheckState checkState)
+        { Value = value; Description = description; CheckState = checkState; }
         public object? Value { get; }
         public string Description { get; }
         public CheckState CheckState { get; internal set; }
-        public bool Enabled { get; }
         public override string ToString() => Description;
     }
 
@@ -377,11 +366,10 @@ namespace DevExpress.XtraEditors
         private readonly CheckedListBox _owner;
         internal CheckedListBoxItemCollection(CheckedListBox owner) => _owner = owner;
 
-        public int Count => _owner.Items.Count;
         public void Clear() => _owner.Items.Clear();
 
         public void Add(object? value, string description, CheckState checkState, bool enabled) =>
-            _owner.Items.Add(new CheckedListBoxItem(value, description, checkState, enabled), checkState);
+            _owner.Items.Add(new CheckedListBoxItem(value, description, checkState), checkState);
 
         public CheckedListBoxItem this[int index]
         {

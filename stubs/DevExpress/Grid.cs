@@ -38,7 +38,6 @@ namespace DevExpress.XtraGrid
 
         public object? DataSource
         {
-            get => _dataSource;
             set
             {
                 if (_dataSource is IBindingList old) old.ListChanged -= OnListChanged;
@@ -62,21 +61,8 @@ namespace DevExpress.XtraGrid
 
 namespace DevExpress.XtraGrid.Views.Base
 {
-    public sealed class FocusedRowChangedEventArgs : EventArgs
-    {
-        public FocusedRowChangedEventArgs(int prevFocusedRowHandle, int focusedRowHandle)
-        { PrevFocusedRowHandle = prevFocusedRowHandle; FocusedRowHandle = focusedRowHandle; }
-        public int PrevFocusedRowHandle { get; }
-        public int FocusedRowHandle { get; }
-    }
-
-    public sealed class CellValueChangedEventArgs : EventArgs
-    {
-        public CellValueChangedEventArgs(int rowHandle, GridColumn column, object? value) { RowHandle = rowHandle; Column = column; Value = value; }
-        public int RowHandle { get; }
-        public GridColumn Column { get; }
-        public object? Value { get; }
-    }
+    public sealed class FocusedRowChangedEventArgs : EventArgs { }
+    public sealed class CellValueChangedEventArgs : EventArgs { }
 
     public delegate void FocusedRowChangedEventHandler(object sender, FocusedRowChangedEventArgs e);
     public delegate void CellValueChangedEventHandler(object sender, CellValueChangedEventArgs e);
@@ -84,7 +70,7 @@ namespace DevExpress.XtraGrid.Views.Base
 
 namespace DevExpress.XtraGrid.Views.Grid
 {
-    public enum GridMultiSelectMode { RowSelect, CellSelect, CheckBoxRowSelect }
+    public enum GridMultiSelectMode { CheckBoxRowSelect }
 
     public sealed class OptionsColumn { public bool AllowEdit { get; set; } = true; }
 
@@ -174,9 +160,8 @@ namespace DevExpress.XtraGrid.Views.Grid
         private void Focus(int handle)
         {
             if (handle == _focused) return;
-            var previous = _focused;
             _focused = handle;
-            FocusedRowChanged?.Invoke(this, new FocusedRowChangedEventArgs(previous, handle));
+            FocusedRowChanged?.Invoke(this, new FocusedRowChangedEventArgs());
         }
 
         /// <summary>Shows the bound list again: the declared columns, and the rows the find text keeps.</summary>
@@ -238,7 +223,7 @@ namespace DevExpress.XtraGrid.Views.Grid
             catch (Exception ex) when (ex is FormatException || ex is InvalidCastException || ex is OverflowException) { return; }
             property.SetValue(row, converted);
             Table.InvalidateRow(handle);
-            CellValueChanged?.Invoke(this, new CellValueChangedEventArgs(handle, c, converted));
+            CellValueChanged?.Invoke(this, new CellValueChangedEventArgs());
         }
     }
 }

@@ -14,8 +14,8 @@ using DevExpress.XtraReports.UI;
 
 namespace DevExpress.XtraReports.UserDesigner
 {
-    public enum ReportCommand { None, NewReport, OpenFile, SaveFile, SaveFileAs, Close }
-    public enum ReportState { None, Opening, Opened, Changed, Saved }
+    public enum ReportCommand { SaveFile, SaveFileAs }
+    public enum ReportState { Opened, Changed, Saved }
 
     public interface ICommandHandler
     {
@@ -124,10 +124,10 @@ namespace DevExpress.XtraReports.UI
     {
         private readonly XtraReport _report;
 
-        public ReportPrintTool(XtraReport report, bool createDocument = true)
+        /// <summary>The report is laid out when its pages are first asked for.</summary>
+        public ReportPrintTool(XtraReport report, bool createDocument)
         {
             _report = report;
-            if (createDocument) report.CreateDocument();
             PreviewRibbonForm = new XtraForm { Text = "Baskı önizleme", Size = new Size(900, 700), StartPosition = FormStartPosition.CenterParent };
         }
 

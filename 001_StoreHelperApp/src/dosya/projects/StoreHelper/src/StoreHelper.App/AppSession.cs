@@ -31,7 +31,6 @@ public sealed class AppSession : IDisposable
             client.Dispose();
             throw;
         }
-        Client?.Dispose();
         Client = client;
         Store.SetSetting("kernel.url", client.BaseUrl);
         Store.SetSetting("kernel.user", user);
@@ -40,8 +39,7 @@ public sealed class AppSession : IDisposable
     /// <summary>Fetches every product from the Kernel and replaces the local cache with them.</summary>
     public async Task SyncProductsAsync(IProgress<(int fetched, int total)>? progress, CancellationToken ct)
     {
-        if (Client is null) throw new InvalidOperationException("Önce kernel'e giriş yapın.");
-        var products = await Client.GetAllProductsAsync(progress, ct).ConfigureAwait(false);
+        var products = await Client!.GetAllProductsAsync(progress, ct).ConfigureAwait(false);
         Store.ReplaceProducts(products);
         ProductsChanged?.Invoke(this, EventArgs.Empty);
     }

@@ -12,7 +12,7 @@ public sealed class LoginForm : XtraForm
     private readonly AppSession _session;
     private readonly TextEdit _url = new();
     private readonly TextEdit _user = new();
-    private readonly TextEdit _password = new() { UseSystemPasswordChar = true };
+    private readonly TextEdit _password = new() { Properties = { UseSystemPasswordChar = true } };
     private readonly SimpleButton _login;
 
     public LoginForm(AppSession session)

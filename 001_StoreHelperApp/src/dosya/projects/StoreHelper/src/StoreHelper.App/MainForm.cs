@@ -96,8 +96,7 @@ public sealed class MainForm : XtraForm
         {
             try
             {
-                if (_session.Client is null) throw new KernelException("Kernel'e giriş yapılmadı.");
-                var me = await _session.Client.MeAsync();
+                var me = await _session.Client!.MeAsync();
                 result.Text = $"Bağlantı çalışıyor: {me.FullName} ({me.Username}) · {me.Company} · {me.Role}";
                 result.Appearance.ForeColor = Color.SeaGreen;
             }

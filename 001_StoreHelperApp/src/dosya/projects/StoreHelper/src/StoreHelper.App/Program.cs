@@ -25,11 +25,6 @@ internal static class Program
             Console.WriteLine(UiSnapshot.Run(args[1], args[2], args[3], args[4]));
             return 0;
         }
-        if (args.Length > 0)
-        {
-            Console.Error.WriteLine("Kullanım: StoreHelper.App.exe [--render-samples DIR | --ui-snapshot DIR URL USER PASSWORD]");
-            return 2;
-        }
 
         var path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "StoreHelper", "storehelper.db");
         using var store = new Store(path);
