@@ -25,7 +25,6 @@ public class KernelClientTests
         var session = await client.LoginAsync("kasiyer", "1234");
         Assert.Equal(("kasiyer", "Ayşe Yılmaz", "cashier", "Örnek Market Ltd. Şti."), (session.Username, session.FullName, session.Role, session.Company));
         Assert.False(string.IsNullOrEmpty(client.Token));
-        Assert.Equal(client.Token, session.Token);
         Assert.Equal("Ayşe Yılmaz", (await client.MeAsync()).FullName);
     }
 

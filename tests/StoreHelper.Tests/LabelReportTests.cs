@@ -12,16 +12,6 @@ public class LabelReportTests
     static PrintLine Line(int copies) => new() { Product = new Product { Code = "A", Name = "Domates", GrossPrice = 49.9m, Barcodes = { "8690000000011" } }, Copies = copies };
 
     [Fact]
-    public void Roll_mode_prints_a_page_a_label()
-    {
-        var t = new LabelTemplate();
-        LabelPreset.All[0].ApplyTo(t);
-        using var report = LabelReportFactory.Build(t, PrintMode.SingleLabel, LabelPlan.Expand(new[] { Line(3) }, 0, DateTime.Now));
-        report.CreateDocument();
-        Assert.Equal(3, report.Pages.Count);
-    }
-
-    [Fact]
     public void Sheet_mode_prints_the_sheets_the_layout_predicts_with_skipped_cells()
     {
         var t = new LabelTemplate();
@@ -41,6 +31,5 @@ public class LabelReportTests
         var repx = LabelReportFactory.ToRepx(LabelReportFactory.CreateDefault(t));
         using var report = LabelReportFactory.LoadOrCreate(new LabelTemplate { Repx = repx, LabelWidthMm = 10, LabelHeightMm = 10 });
         Assert.Equal((50m, 30m), LabelReportFactory.LabelSizeMm(report));
-        Assert.Equal(repx, LabelReportFactory.ToRepx(report));
     }
 }

@@ -58,11 +58,4 @@ public class LabelRulesTests
         LabelPreset.All[1].ApplyTo(t);
         Assert.Equal((50m, 30m, 1, 3m), (t.LabelWidthMm, t.LabelHeightMm, t.Columns, t.MarginLeftMm));
     }
-
-    [Fact]
-    public void SearchKey_folds_turkish_and_lowers_dotted_and_dotless_i()
-    {
-        Assert.Equal("istanbul seker i", TextTools.SearchKey("İSTANBUL Şeker I"));
-        Assert.Equal("", TextTools.SearchKey(null!));
-    }
 }

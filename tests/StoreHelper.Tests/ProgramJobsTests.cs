@@ -1,4 +1,5 @@
 using System;
+using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
@@ -47,5 +48,11 @@ public class ProgramJobsTests : IDisposable
         UiSnapshot.Run(_dir, kernel.Url, "kasiyer", "1234");
         var shots = Directory.GetFiles(_dir, "ui-*.png").Select(Path.GetFileName).OrderBy(x => x);
         Assert.Equal(new[] { "ui-labels.png", "ui-login.png", "ui-scales.png", "ui-settings.png", "ui-templates.png" }, shots);
+        foreach (var shot in shots)
+        {
+            using var png = new Bitmap(Path.Combine(_dir, shot));
+            var background = png.GetPixel(0, 0);
+            Assert.True(Enumerable.Range(0, png.Width * png.Height).Any(i => png.GetPixel(i % png.Width, i / png.Width) != background), shot + " is blank");
+        }
     }
 }
