@@ -11,6 +11,9 @@ using StoreHelper.Core.Data;
 using StoreHelper.Core.Labels;
 using Xunit;
 
+// libgdiplus (fonts, text) is not safe to use from several threads at once
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace StoreHelper.Tests;
 
 /// <summary>The labels and templates tabs, driven through their own controls in the main window.</summary>
