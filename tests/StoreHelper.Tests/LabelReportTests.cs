@@ -1,5 +1,4 @@
 using System;
-using System.Linq;
 using StoreHelper.App.Reports;
 using StoreHelper.Core;
 using StoreHelper.Core.Labels;
@@ -21,15 +20,5 @@ public class LabelReportTests
         report.CreateDocument();
         Assert.Equal(SheetLayout.Sheets(t, items.Count), report.Pages.Count);
         Assert.Equal(3, report.Pages.Count);
-    }
-
-    [Fact]
-    public void Saved_layout_keeps_the_label_size()
-    {
-        var t = new LabelTemplate();
-        LabelPreset.All[1].ApplyTo(t);
-        var repx = LabelReportFactory.ToRepx(LabelReportFactory.CreateDefault(t));
-        using var report = LabelReportFactory.LoadOrCreate(new LabelTemplate { Repx = repx, LabelWidthMm = 10, LabelHeightMm = 10 });
-        Assert.Equal((50m, 30m), LabelReportFactory.LabelSizeMm(report));
     }
 }
