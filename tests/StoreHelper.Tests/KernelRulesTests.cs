@@ -19,9 +19,9 @@ public class KernelRulesTests
         Assert.Throws<ArgumentException>(() => KernelClient.NormalizeUrl("  "));
 
     [Fact]
-    public void ParseProduct_gives_defaults_for_missing_fields()
+    public void ParseProduct_gives_defaults_for_missing_and_null_fields()
     {
-        var p = KernelClient.ParseProduct(JObject.Parse("{\"code\":\"X1\",\"grossPrice\":12.5,\"weightCodes\":[\"00042\"]}"));
+        var p = KernelClient.ParseProduct(JObject.Parse("{\"code\":\"X1\",\"grossPrice\":12.5,\"barcodes\":null,\"weightCodes\":[\"00042\"]}"));
         Assert.Equal(("X1", "", "NIU", false, 12.5m, true, 0, 42), (p.Code, p.Name, p.UnitCode, p.Weighed, p.GrossPrice, p.Active, p.Barcodes.Count, p.Plu));
     }
 }

@@ -150,8 +150,8 @@ namespace StoreHelper.Core.Kernel
             GrossPrice  = (decimal?)i["grossPrice"] ?? 0m,
             CategoryCode = (string)i["categoryCode"] ?? "",
             CategoryName = (string)i["categoryName"] ?? "",
-            Barcodes    = ((JArray)i["barcodes"])?.ToObject<List<string>>() ?? new List<string>(),
-            WeightCodes = ((JArray)i["weightCodes"])?.ToObject<List<string>>() ?? new List<string>(),
+            Barcodes    = (i["barcodes"] as JArray)?.ToObject<List<string>>() ?? new List<string>(),
+            WeightCodes = (i["weightCodes"] as JArray)?.ToObject<List<string>>() ?? new List<string>(),
             Active      = (bool?)i["active"] ?? true,
         };
     }
