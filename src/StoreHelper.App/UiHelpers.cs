@@ -189,18 +189,18 @@ internal static class UiHelpers
     }
 
     public static void Info(IWin32Window owner, string text) =>
-        DevExpress.XtraEditors.XtraMessageBox.Show(owner, text, "StoreHelper",
+        XtraMessageBox.Show(owner, text, "StoreHelper",
             MessageBoxButtons.OK, MessageBoxIcon.Information);
 
     public static void Warn(IWin32Window owner, string text) =>
-        DevExpress.XtraEditors.XtraMessageBox.Show(owner, text, "StoreHelper",
+        XtraMessageBox.Show(owner, text, "StoreHelper",
             MessageBoxButtons.OK, MessageBoxIcon.Warning);
 
     public static void Error(IWin32Window owner, string text) =>
-        DevExpress.XtraEditors.XtraMessageBox.Show(owner, text, "StoreHelper",
+        XtraMessageBox.Show(owner, text, "StoreHelper",
             MessageBoxButtons.OK, MessageBoxIcon.Error);
 
     public static bool Confirm(IWin32Window owner, string text) =>
-        DevExpress.XtraEditors.XtraMessageBox.Show(owner, text, "StoreHelper",
+        XtraMessageBox.Show(owner, text, "StoreHelper",
             MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes;
 }

@@ -29,7 +29,7 @@ namespace StoreHelper.App.Panels
 
         private readonly ComboBoxEdit _template = new ComboBoxEdit();
         private readonly RadioGroup _mode = new RadioGroup();
-        private readonly DevExpress.XtraEditors.SpinEdit _skip = UiHelpers.Number(0, 500, 0, 0);
+        private readonly SpinEdit _skip = UiHelpers.Number(0, 500, 0, 0);
         private readonly ComboBoxEdit _printer = new ComboBoxEdit();
         private readonly LabelControl _summary = new LabelControl();
         private Control _skipRow, _printerRow;

@@ -244,7 +244,7 @@ public sealed class ScalesPanel : XtraUserControl
         FoldTurkish = _fold.IsOn,
         IncludeHeader = _header.IsOn,
         Active = _active.IsOn,
-        LastExportAt = _current!.LastExportAt,
+        LastExportAt = _current.LastExportAt,
         LastExportResult = _current.LastExportResult,
         Columns = string.Join(",", Enumerable.Range(0, _columns.ItemCount)
             .Where(i => _columns.GetItemChecked(i))
@@ -287,7 +287,7 @@ public sealed class ScalesPanel : XtraUserControl
 
     private void NewScale()
     {
-        var name = DevExpress.XtraEditors.XtraInputBox.Show("Terazinin adı:", "Yeni terazi", "Terazi 1");
+        var name = XtraInputBox.Show("Terazinin adı:", "Yeni terazi", "Terazi 1");
         if (string.IsNullOrWhiteSpace(name)) return;
         var id = _store.SaveScale(new ScaleDevice { Name = name.Trim() });
         Reload(select: id);

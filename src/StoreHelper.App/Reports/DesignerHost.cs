@@ -41,31 +41,31 @@ public static class DesignerHost
     /// Handles SaveFile and SaveFileAs itself: stores the template and marks the designer's
     /// report as saved.
     /// </summary>
-    private sealed class SaveHandler : DevExpress.XtraReports.UserDesigner.ICommandHandler
+    private sealed class SaveHandler : ICommandHandler
     {
-        private readonly DevExpress.XtraReports.UserDesigner.XRDesignMdiController _controller;
+        private readonly XRDesignMdiController _controller;
         private readonly Action _save;
 
-        public SaveHandler(DevExpress.XtraReports.UserDesigner.XRDesignMdiController controller, Action save)
+        public SaveHandler(XRDesignMdiController controller, Action save)
         {
             _controller = controller;
             _save = save;
         }
 
-        public bool CanHandleCommand(DevExpress.XtraReports.UserDesigner.ReportCommand command, ref bool useNextHandler)
+        public bool CanHandleCommand(ReportCommand command, ref bool useNextHandler)
         {
-            var handled = command is DevExpress.XtraReports.UserDesigner.ReportCommand.SaveFile
-                or DevExpress.XtraReports.UserDesigner.ReportCommand.SaveFileAs;
+            var handled = command is ReportCommand.SaveFile
+                or ReportCommand.SaveFileAs;
             useNextHandler = !handled;
             return handled;
         }
 
-        public void HandleCommand(DevExpress.XtraReports.UserDesigner.ReportCommand command, object?[] args)
+        public void HandleCommand(ReportCommand command, object?[] args)
         {
             _save();
             if (_controller.ActiveDesignPanel is { } panel)
             {
-                panel.ReportState = DevExpress.XtraReports.UserDesigner.ReportState.Saved;
+                panel.ReportState = ReportState.Saved;
             }
         }
     }

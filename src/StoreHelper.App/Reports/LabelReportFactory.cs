@@ -74,7 +74,7 @@ public static class LabelReportFactory
         bc.Symbology = new Code128Generator();
         bc.AutoModule = true;
         bc.ShowText = true;
-        bc.Font = new DevExpress.Drawing.DXFont("Segoe UI", 8f);
+        bc.Font = new DXFont("Segoe UI", 8f);
         bc.Padding = new PaddingInfo(0, 0, 0, 0);
         bc.ExpressionBindings.Add(new ExpressionBinding("BeforePrint", "Text", "[Barcode]"));
 
@@ -109,7 +109,7 @@ public static class LabelReportFactory
         else
         {
             r = new XtraReport();
-            using var ms = new MemoryStream(Encoding.UTF8.GetBytes(t.Repx)!);
+            using var ms = new MemoryStream(Encoding.UTF8.GetBytes(t.Repx));
             r.LoadLayoutFromXml(ms);
         }
         // Tasarım için örnek satır (bir etiket önizlemesi için yeterli).
@@ -148,7 +148,7 @@ public static class LabelReportFactory
         r.DataSource = items;
         r.DataMember = null;
 
-        var detail = r.Bands.OfType<DevExpress.XtraReports.UI.DetailBand>().FirstOrDefault()
+        var detail = r.Bands.OfType<DetailBand>().FirstOrDefault()
             ?? throw new InvalidOperationException("Tasarımda Detail bandı yok.");
 
         ReportUnit unit = r.ReportUnit;
@@ -188,8 +188,8 @@ public static class LabelReportFactory
         var keeper = new XRLabel
         {
             Name = "__keeper", LocationF = new System.Drawing.PointF(0, 0), SizeF = new System.Drawing.SizeF(1, 1),
-            Font = new DevExpress.Drawing.DXFont("Segoe UI", 1f), CanGrow = false, CanShrink = false,
-            Padding = new DevExpress.XtraPrinting.PaddingInfo(0, 0, 0, 0), Borders = DevExpress.XtraPrinting.BorderSide.None,
+            Font = new DXFont("Segoe UI", 1f), CanGrow = false, CanShrink = false,
+            Padding = new PaddingInfo(0, 0, 0, 0), Borders = BorderSide.None,
         };
         detail.Controls.Add(keeper);
 

@@ -75,7 +75,7 @@ public static class UiSnapshot
     {
         // Off-screen rather than hidden: a hidden form is never laid out.
         form.StartPosition = System.Windows.Forms.FormStartPosition.Manual;
-        form.Location = new System.Drawing.Point(-20000, -20000);
+        form.Location = new Point(-20000, -20000);
         form.ShowInTaskbar = false;
         form.Show();
         System.Windows.Forms.Application.DoEvents();

@@ -84,7 +84,7 @@ public static class SheetLayout
     }
 
     public static decimal RequiredWidth(LabelTemplate t) =>
-        t.MarginLeftMm + (decimal)t.Columns * t.LabelWidthMm + (decimal)(t.Columns - 1) * t.GapXMm;
+        t.MarginLeftMm + t.Columns * t.LabelWidthMm + (t.Columns - 1) * t.GapXMm;
 
     public static int Rows(LabelTemplate t)
     {
