@@ -4,7 +4,7 @@ using System.Linq;
 
 namespace StoreHelper.Core;
 
-/// <summary>Mikro stok kartı — tüm oku­yabildiğimiz alanlar.</summary>
+/// <summary>Mikro stok kartı — tüm okuyabildiğimiz alanlar.</summary>
 public sealed class Product
 {
     public string Code { get; set; } = "";
