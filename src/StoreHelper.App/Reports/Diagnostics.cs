@@ -31,11 +31,11 @@ public static class Diagnostics
         }
 
         var lines = products.Select(p => new PrintLine { Product = p, Copies = p.Code.EndsWith("3") ? 4 : 2 }).ToList();
-        var single = LabelPlan.Expand(lines, 2, DateTime.Now);
+        var cells = LabelPlan.Expand(lines, 2, DateTime.Now);
 
         var roll = new LabelTemplate { Name = "Rulo" };
         LabelPreset.All[0].ApplyTo(roll);
-        var rollReport = LabelReportFactory.Build(roll, PrintMode.SingleLabel, single.GetRange(2, 3));
+        var rollReport = LabelReportFactory.Build(roll, PrintMode.SingleLabel, cells.GetRange(2, 3));
         rollReport.CreateDocument();
         var rollPages = rollReport.Pages.Count;
         var rollFile = Path.Combine(directory, "single.png");
@@ -49,7 +49,7 @@ public static class Diagnostics
 
         var sheet = new LabelTemplate { Name = "A4" };
         LabelPreset.All[4].ApplyTo(sheet);
-        var sheetReport = LabelReportFactory.Build(sheet, PrintMode.Sheet, single);
+        var sheetReport = LabelReportFactory.Build(sheet, PrintMode.Sheet, cells);
         sheetReport.CreateDocument();
         var sheetPages = sheetReport.Pages.Count;
         var sheetFile = Path.Combine(directory, "sheet.png");
@@ -61,8 +61,8 @@ public static class Diagnostics
             Resolution = 100,
         });
 
-        var report = $"tek etiket: {rollPages} sayfa (beklenen 3); A4: {sheetPages} sayfa (beklenen 1); {single.Count} etiket → {directory}";
-        File.WriteAllText(Path.Combine(directory, "result.txt"), report);
-        return report;
+        var summary = $"tek etiket: {rollPages} sayfa (beklenen 3); A4: {sheetPages} sayfa (beklenen 1); {cells.Count} etiket → {directory}";
+        File.WriteAllText(Path.Combine(directory, "result.txt"), summary);
+        return summary;
     }
 }

@@ -19,9 +19,9 @@ public static class UiSnapshot
     public static string Run(string directory, string url, string user, string password)
     {
         Directory.CreateDirectory(directory);
-        var dataDir = Path.Combine(directory, "snapshot.db");
+        var databasePath = Path.Combine(directory, "snapshot.db");
 
-        using var store = new Store(dataDir);
+        using var store = new Store(databasePath);
         using var session = new AppSession(store);
 
         Capture(new LoginForm(session), Path.Combine(directory, "ui-login.png"));
